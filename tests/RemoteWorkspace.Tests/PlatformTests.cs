@@ -18,5 +18,11 @@ namespace RemoteWorkspace.Tests
             config.DeviceId = "../0123456789abcdef0123456789abcd";
             Assert.Throws<InvalidDataException>(delegate { Platform.DecodeConfig(Support.Protect(config)); });
         }
+
+        [Fact]
+        public void AnUnknownCommandFails()
+        {
+            Assert.Equal(1, Program.Main(new[] { "bogus" }));
+        }
     }
 }

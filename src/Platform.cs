@@ -229,7 +229,8 @@ namespace RemoteWorkspace
                         // the token.
                         cancelHandler = delegate(object sender, ConsoleCancelEventArgs e) { e.Cancel = true; stop.Cancel(); };
                         Console.CancelKeyPress += cancelHandler;
-                        new AgentWorker(Platform.LoadConfig()).Run(stop.Token);
+                        try { new AgentWorker(Platform.LoadConfig()).Run(stop.Token); }
+                        finally { Console.CancelKeyPress -= cancelHandler; }
                     }
                     return 0;
                 }

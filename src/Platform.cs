@@ -161,7 +161,7 @@ namespace RemoteWorkspace
             foreach (string sid in new[] { "S-1-5-18", "S-1-5-32-544" })
                 security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(sid), FileSystemRights.FullControl, AccessControlType.Allow));
             try {
-                var serviceSid = (SecurityIdentifier)new NTAccount(@"NT SERVICE\RemoteWorkspaceAgent").Translate(typeof(SecurityIdentifier));
+                var serviceSid = (SecurityIdentifier)new NTAccount(@"NT SERVICE\" + ServiceName).Translate(typeof(SecurityIdentifier));
                 security.AddAccessRule(new FileSystemAccessRule(serviceSid, FileSystemRights.Read, AccessControlType.Allow));
             } catch (IdentityNotMappedException) { }
             File.SetAccessControl(path, security);

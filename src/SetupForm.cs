@@ -48,7 +48,7 @@ namespace RemoteWorkspace {
         private void ApplyMode(InstallationState state) {
             // Every mode refresh clears rebinding, so after any operation a rebind has to be
             // chosen again explicitly.
-            existing=state.Existing; rebinding=false; title.Text=existing?"更新或修复这台电脑":"首次连接这台电脑"; intro.Text="安装包 v0.4.3"+(string.IsNullOrEmpty(state.InstalledVersion)?"":" · 已安装 v"+state.InstalledVersion);
+            existing=state.Existing; rebinding=false; title.Text=existing?"更新或修复这台电脑":"首次连接这台电脑"; intro.Text="安装包 v"+Platform.Version+(string.IsNullOrEmpty(state.InstalledVersion)?"":" · 已安装 v"+state.InstalledVersion);
             pairingLabel.Text=existing?"已检测到安装记录：无需填写配对码":"一次性设备配对码（仅首次安装）"; pairing.Visible=!existing; if(existing)pairing.Clear(); rebind.Visible=existing; install.Text=existing?"更新 / 修复并启动":"安装并启动";
             status.Text=existing?(state.ConfigPresent?"更新将自动使用本机原有绑定和设置，不会重新注册设备。":"发现旧安装记录，将由管理员核验原配置。若配置缺失会停止更新，请恢复原配置或明确选择重新绑定。"):"尚未检测到安装。请填写网页生成的一次性设备配对码。";
             SetBusy(false);

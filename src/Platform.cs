@@ -90,8 +90,7 @@ namespace RemoteWorkspace
 
         public static AgentConfig LoadConfig()
         {
-            byte[] encrypted = File.ReadAllBytes(Path.Combine(StateRoot, "config.dat"));
-            return DecodeConfig(encrypted);
+            return DecodeConfig(File.ReadAllBytes(Path.Combine(StateRoot, "config.dat")));
         }
 
         public static AgentConfig DecodeConfig(byte[] encrypted)

@@ -81,7 +81,7 @@ namespace RemoteWorkspace {
                 // LocalSystem (S-1-5-18) and the built-in Administrators group (S-1-5-32-544).
                 security.SetAccessRuleProtection(true,false);
                 foreach(System.Security.Principal.SecurityIdentifier id in new[]{System.Security.Principal.WindowsIdentity.GetCurrent().User,new System.Security.Principal.SecurityIdentifier("S-1-5-18"),new System.Security.Principal.SecurityIdentifier("S-1-5-32-544")})
-                    security.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule((System.Security.Principal.IdentityReference)id,System.Security.AccessControl.FileSystemRights.FullControl,System.Security.AccessControl.AccessControlType.Allow));
+                    security.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(id,System.Security.AccessControl.FileSystemRights.FullControl,System.Security.AccessControl.AccessControlType.Allow));
                 System.Collections.Generic.Dictionary<string,object> request=new System.Collections.Generic.Dictionary<string,object>();
                 // Records whether this form saw an existing installation when it built the
                 // request.

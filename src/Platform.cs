@@ -28,14 +28,14 @@ namespace RemoteWorkspace
             using (RegistryKey crypt = hklm.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography"))
             {
                 string raw = crypt == null ? null : crypt.GetValue("MachineGuid") as string;
-                Guid universal;
-                if (string.IsNullOrWhiteSpace(raw) || !Guid.TryParse(raw, out universal))
+                Guid machineGuid;
+                if (string.IsNullOrWhiteSpace(raw) || !Guid.TryParse(raw, out machineGuid))
                     throw new InvalidOperationException("无法读取 Windows 固定设备标识，已停止运行。");
                 // Returns 64 lowercase hex characters rather than the raw GUID. Changing the
                 // prefix changes every id and fails the check in DecodeConfig for all saved
                 // configs.
                 using (SHA256 sha = SHA256.Create())
-                    return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes("RemoteWorkspace.v1:" + universal.ToString("D")))).Replace("-", "").ToLowerInvariant();
+                    return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes("RemoteWorkspace.v1:" + machineGuid.ToString("D")))).Replace("-", "").ToLowerInvariant();
             }
         }
 
